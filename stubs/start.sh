@@ -9,7 +9,7 @@ server=run/server
 dotnet build -nologo -v q src/Starter.csproj -o $base
 dotnet build -nologo -v q stubs/Updater.csproj -o $server
 mkdir -p $base/jre/bin
-gcc -o $base/jre/bin/java.exe stubs/java.c
+[ -e $base/jre/bin/java.exe ] || gcc -o $base/jre/bin/java.exe stubs/java.c
 : > $base/CobolCompiler.jar
 printf 'jre=17\ncompiler=1.0\n' > $base/versions.properties
 printf 'jre=17\ncompiler=%s\nupdater=Updater.exe\n' "${REMOTE_COMPILER:-1.0}" > $server/versions.properties
